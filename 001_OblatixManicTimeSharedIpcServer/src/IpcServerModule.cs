@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Oblatix.ManicTime.Shared.Ipc.Server;
 
@@ -11,5 +12,6 @@ public class IpcServerModule : Module
 		builder.RegisterType<IpcServer>().SingleInstance();
 		builder.RegisterType<IpcBroadcaster>().SingleInstance();
 		builder.RegisterType<MediatorIpcRequestHandler>().As<IIpcRequestHandler>().SingleInstance();
+		builder.RegisterType<IpcServerStartupService>().As<IStartupService>().SingleInstance();
 	}
 }
