@@ -129,6 +129,7 @@ public class DocumentSocketServer
             catch (Exception ex) when (ex.InnerException is SocketException && ((SocketException)ex.InnerException).NativeErrorCode == 10048)
             {
                 ApplicationLog.WriteDebug($"Socket plugin: port {_startPort + i} already registered");
+                _server = null;
                 continue;
 
             }
