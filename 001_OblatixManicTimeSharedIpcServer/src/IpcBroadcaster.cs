@@ -32,7 +32,7 @@ public class IpcBroadcaster
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             // If no listener connects within one minute, the wait throws and the message is not
             // broadcast.
-            cts.CancelAfter(LauncClientTimeout);
+            cts.CancelAfter(LaunchClientTimeout);
             
             _logger.LogInformation("Waiting for listener process to connect");
             await _server.WaitForActiveSocketAsync(cts.Token).ConfigureAwait(false);
@@ -41,5 +41,5 @@ public class IpcBroadcaster
         await _server.BroadcastAsync(message, cancellationToken).ConfigureAwait(false);
     }
 
-    private static readonly TimeSpan LauncClientTimeout = TimeSpan.FromMinutes(1);
+    private static readonly TimeSpan LaunchClientTimeout = TimeSpan.FromMinutes(1);
 }
