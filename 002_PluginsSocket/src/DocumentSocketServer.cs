@@ -126,7 +126,7 @@ public class DocumentSocketServer
                 ApplicationLog.WriteInfo("Socket plugin: listening:" + (_startPort + i).ToString());
                 break;
             }
-            catch (Exception ex) when (ex.InnerException is SocketException && ((SocketException)ex.InnerException).NativeErrorCode == 10048)
+            catch (Exception ex) when (ex.InnerException is SocketException socketException && socketException.NativeErrorCode == (int)SocketError.AddressAlreadyInUse)
             {
                 ApplicationLog.WriteDebug($"Socket plugin: port {_startPort + i} already registered");
                 _server = null;
